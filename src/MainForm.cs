@@ -130,6 +130,7 @@ namespace brideRio
             // Double-click and the first menu item both restore the window hidden by OnResize; the
             // second menu item goes through the normal close confirmation.
             _tray.DoubleClick += delegate { ShowMe(); };
+            _tray.BalloonTipClicked += delegate { OpenFolder(IncomingDir); };
             var trayMenu = new ContextMenu(new MenuItem[] {
                 new MenuItem("열기", delegate { ShowMe(); }),
                 new MenuItem("종료", delegate { Close(); })
@@ -618,6 +619,8 @@ namespace brideRio
                     // codes lead to the current address.
                     _alias.Update(url, _server.Config.OneTimeValid() ? _server.Config.OneTimeCode : "", _server.Config.People);
                     _alias.PublishAll();
+                    // Starts the republish loop (about every 20 minutes) on the first address.
+                    PublishAlias();
                 }
                 else Log("외부 주소가 끊겼습니다. 다시 연결하는 중...");
                 UpdateStatusBar();
