@@ -169,7 +169,9 @@ namespace brideRio
             _uiTimer.Start();
 
             // Starting last means every UI element the start-up logging and status updates touch
-            // already exists.
+            // already exists. The window handle is made first, so log lines that the tunnel and
+            // beacon threads raise during start-up are posted to this thread through Ui.
+            CreateHandle();
             StartAll();
         }
 
