@@ -32,6 +32,8 @@ namespace brideRio.Tests
         internal MainForm Form;
         internal MirrorServer Server;
         internal Settings Settings;
+        /// <summary>시작 직후의 기록 창(나중 기록에 밀려 잘리기 전).</summary>
+        public readonly string StartLog;
 
         static AppFixture()
         {
@@ -39,15 +41,12 @@ namespace brideRio.Tests
             Environment.SetEnvironmentVariable("HOME", Root);
             Environment.SetEnvironmentVariable("XDG_CONFIG_HOME", Path.Combine(Root, "config"));
             Environment.SetEnvironmentVariable("XDG_DATA_HOME", Path.Combine(Root, "data"));
-            // explorer.exe and xdg-open that record what they were asked to open.
+            // An explorer.exe that records the folder it was asked to open.
             string bin = Path.Combine(Root, "bin");
             Directory.CreateDirectory(bin);
-            foreach (string name in new[] { "explorer.exe", "xdg-open" })
-            {
-                string p = Path.Combine(bin, name);
-                File.WriteAllText(p, "#!/bin/sh\necho \"" + name + " $*\" >> '" + Path.Combine(Root, "opened.txt") + "'\n");
-                Chmod(p);
-            }
+            string p = Path.Combine(bin, "explorer.exe");
+            File.WriteAllText(p, "#!/bin/sh\necho \"explorer.exe $*\" >> '" + Path.Combine(Root, "opened.txt") + "'\n");
+            Chmod(p);
             Environment.SetEnvironmentVariable("PATH", bin + ":" + Environment.GetEnvironmentVariable("PATH"));
         }
 
@@ -71,6 +70,7 @@ namespace brideRio.Tests
             ui.Start();
             Form = (MainForm)WaitUntil(() => Application.OpenForms.Cast<Form>().FirstOrDefault(f => f is MainForm), 20000);
             WaitUntil(() => Form.IsHandleCreated && Form.Visible, 10000);
+            StartLog = WaitUntil(() => { string l = LogText(); return l.Contains("서버 시작") ? l : null; }, 10000);
             Server = Get<MirrorServer>(Form, "_server");
             Settings = Get<Settings>(Form, "_settings");
         }
