@@ -196,6 +196,15 @@ namespace brideRio.Tests
             });
         }
 
+        /// <summary>act 뒤에 explorer.exe 가 받은 파일 폴더로 한 번 더 불렸는지 기다린다.</summary>
+        public void WaitFolderOpened(Action act)
+        {
+            Func<string[]> lines = () => File.Exists(OpenedLog) ? File.ReadAllLines(OpenedLog) : new string[0];
+            int before = lines().Length;
+            act();
+            WaitUntil(() => lines().Length > before && lines().Last() == "explorer.exe " + RecvDir);
+        }
+
         public string LogText() { return Ui(() => Find<TextBox>(Form, t => t.Multiline && t.ReadOnly).Text); }
         public void WaitLog(string part, int ms = 5000) { WaitUntil(() => LogText().Contains(part), ms); }
 

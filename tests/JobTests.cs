@@ -21,7 +21,12 @@ namespace brideRio.Tests
     public sealed class JobTests
     {
         readonly AppFixture _app;
-        public JobTests(AppFixture app) { _app = app; }
+        /// <summary>기록 창을 비우고 시작해, 기다리는 기록이 이 시험에서 나온 것이게 한다.</summary>
+        public JobTests(AppFixture app)
+        {
+            _app = app;
+            _app.Ui(() => _app.Find<TextBox>(_app.Form, t => t.Multiline && t.ReadOnly).Clear());
+        }
 
         internal static byte[] Jpeg(Color c, int w = 60, int h = 120)
         {
@@ -308,8 +313,7 @@ namespace brideRio.Tests
                 Assert.Empty(Directory.GetFiles(_app.RecvDir, "*.part"));
                 _app.WaitLog("파일 받음: " + saved);
                 NotifyIcon tray = AppFixture.Get<NotifyIcon>(_app.Form, "_tray");
-                _app.Ui(() => AppFixture.Call(tray, "OnBalloonTipClicked", EventArgs.Empty));
-                AppFixture.WaitUntil(() => File.Exists(_app.OpenedLog) && File.ReadAllText(_app.OpenedLog).Contains("explorer.exe " + _app.RecvDir));
+                _app.WaitFolderOpened(() => _app.Ui(() => AppFixture.Call(tray, "OnBalloonTipClicked", EventArgs.Empty)));
             }
         }
 
@@ -654,16 +658,6 @@ namespace brideRio.Tests
                 viewer.WaitFor("watch", m => Rec(m, "state") == "ok");
                 host.Send("{\"t\":\"ping\"}");
                 host.WaitFor("pong");
-                // 받다 멈춘 파일: 30분 넘게 진행이 없으면 다음 정리 때 지운다.
-                byte[] part = Bytes(65536, 20);
-                Dictionary<string, object> m0 = Json.NewObj();
-                m0["id"] = "stall"; m0["name"] = "멈춤.bin"; m0["size"] = 200000; m0["last"] = false;
-                host.SendBinary(Protocol.BuildBinary(2, Json.Stringify(m0), part, 0, part.Length));
-                host.WaitFor("filestart");
-                DeviceSession hs = _app.Server.FindByCode("누나폰");
-                string tmp = hs.Incoming["stall"].TempPath;
-                Assert.True(File.Exists(tmp));
-                hs.Incoming["stall"].LastProgress = DateTime.Now.AddMinutes(-31);
                 host.WaitFor("hb", m => Rec(m, "from") == "pc", 6000);
                 host.WaitFor("ping", null, 16000);
                 host.Dispose();
@@ -672,6 +666,7 @@ namespace brideRio.Tests
             }
         }
 
+        /// <summary>받다 멈춘 파일: 30분 넘게 진행이 없으면 1분마다 도는 정리가 지운다.</summary>
         [Fact]
         public void Stalled_receive_is_aborted()
         {
@@ -697,7 +692,6 @@ namespace brideRio.Tests
             string url = AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0 ? _app.Server.PublicUrl : null, 20000);
             Assert.Matches(@"^https://[a-z]+(-[a-z]+)+\.trycloudflare\.com$", url);
             AppFixture.WaitUntil(() => _app.StatusText(2) == "외부: " + url);
-            _app.WaitLog("외부 주소 준비: " + url);
             _app.Ui(() => AppFixture.Get<ToolStripStatusLabel>(_app.Form, "_lblTunnel").PerformClick());
             Assert.Equal(url, _app.Ui(() => Clipboard.GetText()));
 
@@ -710,6 +704,7 @@ namespace brideRio.Tests
             _app.WaitLog("외부 접속을 다시 시작합니다.");
             string again = AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0 ? _app.Server.PublicUrl : null, 20000);
             AppFixture.WaitUntil(() => _app.StatusText(2) == "외부: " + again);
+            _app.WaitLog("외부 주소 준비: " + again);
 
             // 찾지 못하면 내려받는데, 여기서는 밖으로 나갈 수 없어 실패를 알린다.
             TunnelManager fresh = new TunnelManager();
@@ -801,8 +796,7 @@ namespace brideRio.Tests
             _app.Click("기록 창 보이기/숨기기");
             AppFixture.WaitUntil(() => _app.Ui(() => logPanel.Visible));
 
-            _app.Click("받은 파일 폴더 열기");
-            AppFixture.WaitUntil(() => File.Exists(_app.OpenedLog) && File.ReadAllText(_app.OpenedLog).Contains("explorer.exe " + _app.RecvDir));
+            _app.WaitFolderOpened(() => _app.Click("받은 파일 폴더 열기"));
 
             _app.Post(() => tray.ContextMenu.MenuItems[1].PerformClick());   // 종료 → 아니요
             Assert.StartsWith("brideRio 를 종료할까요?", _app.AnswerMessageBox(DialogResult.No));
