@@ -123,9 +123,12 @@ namespace brideRio.Tests
 
         public static object Call(object o, string method, params object[] args)
         {
-            Type t = o.GetType();
-            while (t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null) == null) t = t.BaseType;
-            return t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(o, args);
+            Type[] types = args.Select(a => a.GetType()).ToArray();
+            for (Type t = o.GetType(); ; t = t.BaseType)
+            {
+                MethodInfo m = t.GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, types, null);
+                if (m != null) return m.Invoke(o, args);
+            }
         }
 
         /// <summary>UI 스레드에서 돌리고 결과를 돌려준다.</summary>
@@ -205,7 +208,8 @@ namespace brideRio.Tests
             WaitUntil(() => lines().Length > before && lines().Last() == "explorer.exe " + RecvDir);
         }
 
-        public string LogText() { return Ui(() => Find<TextBox>(Form, t => t.Multiline && t.ReadOnly).Text); }
+        public TextBox LogBox() { return Find<TextBox>(Form, t => t.Multiline && t.ReadOnly); }
+        public string LogText() { return Ui(() => LogBox().Text); }
         public void WaitLog(string part, int ms = 5000) { WaitUntil(() => LogText().Contains(part), ms); }
 
         public string StatusText(int index)
@@ -319,6 +323,13 @@ namespace brideRio.Tests
         }
 
         public void Clear() { lock (_got) _got.Clear(); }
+
+        /// <summary>뷰어로서 호스트를 열람하고, 허락될 때까지 기다린다.</summary>
+        public void Watch(string hostId)
+        {
+            Send("{\"t\":\"watch\",\"target\":" + Json.Stringify(hostId) + "}");
+            WaitFor("watch", m => Json.Str(m, "state", "") == "ok");
+        }
 
         public void Dispose()
         {

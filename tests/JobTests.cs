@@ -25,7 +25,8 @@ namespace brideRio.Tests
         public JobTests(AppFixture app)
         {
             _app = app;
-            _app.Ui(() => _app.Find<TextBox>(_app.Form, t => t.Multiline && t.ReadOnly).Clear());
+            TextBox log = _app.LogBox();
+            _app.Ui(() => log.Clear());
         }
 
         internal static byte[] Jpeg(Color c, int w = 60, int h = 120)
@@ -380,8 +381,7 @@ namespace brideRio.Tests
             {
                 host.WaitFor("welcome");
                 viewer.WaitFor("devices");
-                viewer.Send("{\"t\":\"watch\",\"target\":\"host:DAD1234\"}");
-                viewer.WaitFor("watch", m => Rec(m, "state") == "ok");
+                viewer.Watch("host:DAD1234");
                 host.Clear();
                 _app.Click("✨ 화질");
                 Dictionary<string, object> cfg = host.WaitFor("cfg");
@@ -585,8 +585,7 @@ namespace brideRio.Tests
                     Assert.Contains(((List<object>)Json.Get(devices, "list")).Cast<Dictionary<string, object>>(), d => Rec(d, "id") == "host:DAD1234");
                     viewer.Send("{\"t\":\"watch\",\"target\":\"없는기기\"}");
                     viewer.WaitFor("watch", m => Rec(m, "state") == "offline");
-                    viewer.Send("{\"t\":\"watch\",\"target\":\"host:DAD1234\"}");
-                    viewer.WaitFor("watch", m => Rec(m, "state") == "ok");
+                    viewer.Watch("host:DAD1234");
                     byte[] pic = Jpeg(Color.Orange);
                     host.SendFrame(pic, 60, 120);
                     AppFixture.WaitUntil(() => viewer.Frames(1).Any(fr => fr.Payload.SequenceEqual(pic)));
@@ -654,8 +653,7 @@ namespace brideRio.Tests
             using (Phone viewer = _app.Connect("누나폰", role: "viewer"))
             {
                 host.WaitFor("welcome");
-                viewer.Send("{\"t\":\"watch\",\"target\":\"host:누나폰\"}");
-                viewer.WaitFor("watch", m => Rec(m, "state") == "ok");
+                viewer.Watch("host:누나폰");
                 host.Send("{\"t\":\"ping\"}");
                 host.WaitFor("pong");
                 host.WaitFor("hb", m => Rec(m, "from") == "pc", 6000);
