@@ -624,7 +624,7 @@ namespace brideRio
                     // Starts the republish loop (about every 20 minutes) on the first address.
                     PublishAlias();
                 }
-                else Log("외부 주소가 끊겼습니다. 다시 연결하는 중...");
+                else Log("외부 주소가 끊겼습니다.");
                 UpdateStatusBar();
             }));
         }

@@ -152,6 +152,12 @@ namespace brideRio
             _port = port;
             _running = true;
             _restarts = 0;
+            Watch();
+        }
+
+        /// <summary>감시 스레드를 새로 띄운다. 앞선 감시 스레드는 다음 차례에 스스로 물러난다.</summary>
+        void Watch()
+        {
             _watch = new Thread(WatchLoop);
             _watch.IsBackground = true;
             _watch.Name = "brideRio-tunnel";
@@ -160,7 +166,7 @@ namespace brideRio
 
         void WatchLoop()
         {
-            while (_running)
+            while (_running && _watch == Thread.CurrentThread)
             {
                 if (ExePath.Length == 0 && !EnsureExe())
                 {
@@ -168,7 +174,7 @@ namespace brideRio
                     return;
                 }
                 if (StartProcess()) return;
-                if (!_running) break;
+                if (!_running || _watch != Thread.CurrentThread) break;
                 _restarts++;
                 if (_restarts > 3)
                 {
@@ -251,12 +257,12 @@ namespace brideRio
 
         void OnExited(object sender, EventArgs e)
         {
-            if (!_running) return;
+            if (!_running || sender != _proc) return;   // Stop 이 끝낸 프로세스는 다시 띄우지 않는다
             string old = Url;
             Url = "";
             if (old.Length > 0)
             {
-                Raise("외부 접속이 끊겼습니다. 다시 연결합니다.");
+                Raise(_restarts < 3 ? "외부 접속이 끊겼습니다. 다시 연결합니다." : "외부 접속이 끊겼습니다. (보기 › 외부 접속 다시 시작)");
                 Action<string> f = UrlChanged;
                 if (f != null) f("");
             }
@@ -264,6 +270,8 @@ namespace brideRio
             {
                 _restarts++;
                 Thread.Sleep(2000);
+                // 주소를 받은 뒤 끊겼으면 감시 스레드는 이미 끝났으니 새로 띄운다
+                if (old.Length > 0 && _running && sender == _proc) Watch();
             }
         }
 

@@ -693,16 +693,24 @@ namespace brideRio.Tests
             _app.Ui(() => AppFixture.Get<ToolStripStatusLabel>(_app.Form, "_lblTunnel").PerformClick());
             Assert.Equal(url, _app.Ui(() => Clipboard.GetText()));
 
-            System.Diagnostics.Process proc = AppFixture.Get<System.Diagnostics.Process>(tunnel, "_proc");
-            proc.Kill();
-            _app.WaitLog("외부 주소가 끊겼습니다. 다시 연결하는 중...");
+            // 끊기면 메뉴를 쓰지 않아도 새 주소로 다시 붙는다.
+            AppFixture.Get<System.Diagnostics.Process>(tunnel, "_proc").Kill();
+            _app.WaitLog("외부 접속이 끊겼습니다. 다시 연결합니다.");
             AppFixture.WaitUntil(() => _app.StatusText(2) == "외부: 준비 중...");
+            string back = AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0 ? _app.Server.PublicUrl : null, 20000);
+            Assert.NotEqual(url, back);
+            AppFixture.WaitUntil(() => _app.StatusText(2) == "외부: " + back);
+            Assert.Equal(1, Tunnels());
 
+            // 메뉴로 다시 시작하면, Stop 이 끝낸 프로세스는 다시 띄워지지 않고 하나만 돈다.
             _app.Click("외부 접속 다시 시작");
             _app.WaitLog("외부 접속을 다시 시작합니다.");
-            string again = AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0 ? _app.Server.PublicUrl : null, 20000);
+            string again = AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0 && _app.Server.PublicUrl != back ? _app.Server.PublicUrl : null, 20000);
             AppFixture.WaitUntil(() => _app.StatusText(2) == "외부: " + again);
             _app.WaitLog("외부 주소 준비: " + again);
+            Thread.Sleep(3000);
+            Assert.Equal(again, _app.Server.PublicUrl);
+            Assert.Equal(1, Tunnels());
 
             // 찾지 못하면 내려받는데, 여기서는 밖으로 나갈 수 없어 실패를 알린다.
             TunnelManager fresh = new TunnelManager();
@@ -710,6 +718,16 @@ namespace brideRio.Tests
             fresh.Log += log.Add;
             Assert.False(fresh.Download());
             Assert.Contains(log, l => l.StartsWith("cloudflared 내려받기 실패"));
+        }
+
+        /// <summary>이 앱의 포트로 돌고 있는 cloudflared 수.</summary>
+        int Tunnels()
+        {
+            string args = "cloudflared.exe\0tunnel\0--url\0http://127.0.0.1:" + _app.Port + "\0";
+            return Directory.GetDirectories("/proc").Count(d =>
+            {
+                try { return File.ReadAllText(Path.Combine(d, "cmdline")).Contains(args); } catch (Exception) { return false; }
+            });
         }
 
         [Fact]
