@@ -768,6 +768,22 @@ namespace brideRio.Tests
                     Assert.Equal(_app.Server.PcName, Json.Str(info, "name", ""));
                 }
             }
+            // 3초마다 하는 알림은 같은 포트에 함께 묶인 수신자도 듣는다.
+            using (UdpClient l = new UdpClient())
+            {
+                l.Client.SetSocketOption(SocketOptionLevel.Socket, SocketOptionName.ReuseAddress, true);
+                l.Client.Bind(new IPEndPoint(IPAddress.Any, LanBeacon.BeaconPort));
+                l.Client.ReceiveTimeout = 4000;
+                Dictionary<string, object> hello = AppFixture.WaitUntil(() =>
+                {
+                    IPEndPoint from = new IPEndPoint(IPAddress.Any, 0);
+                    Dictionary<string, object> m = Json.ParseObject(Encoding.UTF8.GetString(l.Receive(ref from)));
+                    return Json.Int(m, "port", 0) == _app.Port ? m : null;
+                }, 8000);
+                Assert.Equal("brideRio", Json.Str(hello, "app", ""));
+                Assert.Equal(1, Json.Int(hello, "v", 0));
+                Assert.Equal(_app.Server.PcName, Json.Str(hello, "name", ""));
+            }
         }
 
         [Fact]
