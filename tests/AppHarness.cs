@@ -1,8 +1,9 @@
 /*
  * Runs brideRio as the program joins it: Program.Main on one STA thread with "--port N", in a
  * temporary home (settings, cache and receive folders), with the cloudflared stand-in where
- * TunnelManager finds it. Tests talk to it as a phone does (ClientWebSocket, raw HTTP) and as a
- * user does (menu items, toolbar buttons, dialogs found among the open forms).
+ * TunnelManager finds it, and the address directory's server stand-in trusted in that home. Tests
+ * talk to it as a phone does (ClientWebSocket, raw HTTP) and as a user does (menu items, toolbar
+ * buttons, dialogs found among the open forms).
  */
 using System;
 using System.Collections.Generic;
@@ -32,6 +33,8 @@ namespace brideRio.Tests
         internal MainForm Form;
         internal MirrorServer Server;
         internal Settings Settings;
+        /// <summary>주소록 서버 대역(stubs/directory.py). 이 시험 프로세스의 Mono 가 그 인증서를 믿는다.</summary>
+        public readonly System.Diagnostics.Process DirectoryStandIn;
         /// <summary>시작 직후의 기록 창(나중 기록에 밀려 잘리기 전).</summary>
         public readonly string StartLog;
 
@@ -59,6 +62,14 @@ namespace brideRio.Tests
             string cf = Path.Combine(TunnelManager.CacheDir, "cloudflared.exe");
             File.Copy(Path.Combine(Repo, "stubs", "cloudflared.exe"), cf, true);
             Chmod(cf);
+            string cert = Path.Combine(Root, "directory.pem");
+            var si = new System.Diagnostics.ProcessStartInfo("python3", "\"" + Path.Combine(Repo, "stubs", "directory.py") + "\" --cert \"" + cert + "\"");
+            si.UseShellExecute = false;
+            si.RedirectStandardOutput = true;
+            DirectoryStandIn = System.Diagnostics.Process.Start(si);
+            DirectoryStandIn.BeginOutputReadLine();
+            WaitUntil(() => File.Exists(cert), 20000);
+            System.Diagnostics.Process.Start("cert-sync", "--quiet --user \"" + cert + "\"").WaitForExit();
 
             Thread ui = new Thread(() =>
             {
@@ -78,6 +89,14 @@ namespace brideRio.Tests
         public void Dispose()
         {
             try { Form.Invoke(new MethodInvoker(Application.Exit)); } catch { }
+            StopDirectory();
+        }
+
+        /// <summary>주소록 서버 대역을 끝낸다(SIGTERM: 자기 키 폴더를 지우고 나간다).</summary>
+        public void StopDirectory()
+        {
+            System.Diagnostics.Process.Start("kill", DirectoryStandIn.Id.ToString()).WaitForExit();
+            DirectoryStandIn.WaitForExit(5000);
         }
 
         // ---------- helpers ----------

@@ -737,9 +737,27 @@ namespace brideRio.Tests
             AppFixture.WaitUntil(() => _app.Server.PublicUrl.Length > 0, 20000);
             _app.Click("일회용 코드 새로 만들기");
             _app.AnswerMessageBox();
-            AppFixture.WaitUntil(() => Count(_app.LogText(), "주소 게시 실패") >= _app.Server.Config.People.Count + 1, 30000);
+            // 폰은 코드의 주제에서 지금 주소를 읽는다.
+            Func<string, Dictionary<string, object>> read = topic => AppFixture.WaitUntil(() =>
+            {
+                Dictionary<string, object> post = Json.ParseObject(AliasDirectory.Poll(topic, 5000));
+                return Json.Str(post, "url", "") == _app.Server.PublicUrl ? post : null;
+            }, 20000);
+            foreach (PersonCode p in _app.Server.Config.People)
+            {
+                Dictionary<string, object> post = read(Protocol.TopicFor(p.Code));
+                Assert.Equal(p.Name, Json.Str(post, "name", ""));
+                Assert.False(Json.Bool(post, "one", true));
+            }
+            Assert.True(Json.Bool(read(Protocol.OtpTopicFor(_app.Server.Config.OneTimeCode)), "one", false));
             Assert.True(AppFixture.Get<bool>(alias, "_running"));
-            Assert.Equal(_app.Server.Config.OneTimeCode, AppFixture.Get<string>(alias, "_otp"));
+            Assert.DoesNotContain("주소 게시 실패", _app.LogText());
+
+            // 서버에 닿지 못하면 게시마다 실패를 기록한다.
+            _app.StopDirectory();
+            _app.Click("일회용 코드 새로 만들기");
+            _app.AnswerMessageBox();
+            AppFixture.WaitUntil(() => Count(_app.LogText(), "주소 게시 실패") >= _app.Server.Config.People.Count + 1, 30000);
         }
 
         [Fact]
