@@ -104,9 +104,13 @@ namespace brideRio
                     for (int i = 0; i < list.Count; i++)
                     {
                         List<string> dead = new List<string>();
-                        foreach (KeyValuePair<string, IncomingFile> kv in list[i].Incoming)
-                            if ((DateTime.Now - kv.Value.LastProgress).TotalMinutes > 30) dead.Add(kv.Key);
-                        for (int k = 0; k < dead.Count; k++) AbortIncoming(list[i], dead[k]);
+                        // 받는 스레드가 같은 목록에 조각을 쓰는 중일 수 있어 잠그고 살핀다.
+                        lock (list[i].Incoming)
+                        {
+                            foreach (KeyValuePair<string, IncomingFile> kv in list[i].Incoming)
+                                if ((DateTime.Now - kv.Value.LastProgress).TotalMinutes > 30) dead.Add(kv.Key);
+                            for (int k = 0; k < dead.Count; k++) AbortIncoming(list[i], dead[k]);
+                        }
                     }
                 }
             }
@@ -207,6 +211,7 @@ namespace brideRio
                 ServerLog(s.Name + " 새로 연결 (이전 연결 정리)");
                 try { if (old.Conn != null) old.Conn.Close(); }
                 catch { }
+                AbortAllIncoming(old);
                 RaiseDisconnected(old);
             }
             if (role == "host")
@@ -535,10 +540,10 @@ namespace brideRio
                 if (to.Length > 0)
                 {
                     DeviceSession d = Find(to);
-                    if (d != null && CanReach(s, d)) { f.Meta.Remove("to"); SendBinaryTo(d, Protocol.BuildBinary(2, Json.Stringify(f.Meta), f.Payload, 0, f.Payload.Length)); s.BytesOut += data.Length; }
+                    if (d != null && CanReach(s, d)) { f.Meta.Remove("to"); SendBinaryTo(d, Protocol.BuildBinary(2, Json.Stringify(f.Meta), f.Payload, 0, f.Payload.Length)); s.BytesIn += data.Length; }
                     return;
                 }
-                ReceiveFileChunk(s, f);
+                lock (s.Incoming) ReceiveFileChunk(s, f);
             }
         }
 
@@ -618,8 +623,11 @@ namespace brideRio
 
         void AbortAllIncoming(DeviceSession s)
         {
-            List<string> ids = new List<string>(s.Incoming.Keys);
-            for (int i = 0; i < ids.Count; i++) AbortIncoming(s, ids[i]);
+            lock (s.Incoming)
+            {
+                List<string> ids = new List<string>(s.Incoming.Keys);
+                for (int i = 0; i < ids.Count; i++) AbortIncoming(s, ids[i]);
+            }
         }
 
         public static string FileSha256(string path)
