@@ -675,7 +675,8 @@ namespace brideRio
                     byte[] buf = new byte[chunk];
                     long sent = 0;
                     int n;
-                    while ((n = fs.Read(buf, 0, buf.Length)) > 0)
+                    // 빈 파일도 마지막 조각 하나는 보낸다.
+                    while ((n = fs.Read(buf, 0, buf.Length)) > 0 || (sent == 0 && size == 0))
                     {
                         if (job.Cancel || target.Conn == null || !target.Conn.IsOpen) break;
                         bool last = sent + n >= size;
@@ -688,14 +689,14 @@ namespace brideRio
                         o["last"] = last;
                         if (last) o["sha256"] = sha;
                         byte[] msg = Protocol.BuildBinary(2, Json.Stringify(o), buf, 0, n);
-                        SendBinaryTo(target, msg);
+                        if (!SendBinaryTo(target, msg)) break;
                         sent += n;
                         job.Sent = sent; // UI 폴링용 진행
                         if (TransferProgress != null && size > 0) TransferProgress(target, job.FileName, (int)(sent * 100 / size));
                         if (n < buf.Length) break;
                     }
                 }
-                RaiseLog(target, job.Cancel ? "파일 전송 취소: " + job.FileName : "파일 전송 완료: " + job.FileName);
+                RaiseLog(target, job.Cancel ? "파일 전송 취소: " + job.FileName : job.Sent < size ? "파일 전송 실패: " + job.FileName : "파일 전송 완료: " + job.FileName);
             }
             catch (Exception e) { RaiseLog(target, "파일 전송 실패: " + e.Message); }
             finally { lock (target.Sending) target.Sending.Remove(job.Id); }
