@@ -151,10 +151,11 @@ namespace brideRio
                             g.DrawImage(loaded, 0, 0, loaded.Width, loaded.Height);
                         }
                         // The new bitmap is published before the old one is disposed, so _image
-                        // never refers to a disposed image.
+                        // never refers to a disposed image. The old one is disposed on the UI
+                        // thread, after any paint that is still drawing it.
                         Image old = _image;
                         _image = copy;
-                        if (old != null) old.Dispose();
+                        if (old != null) { if (IsHandleCreated) BeginInvoke(new MethodInvoker(old.Dispose)); else old.Dispose(); }
                     }
                 }
                 _hasFrame = true;
@@ -307,6 +308,8 @@ namespace brideRio
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
+            // With no picture drawn there is no phone point to scroll at.
+            if (ImageRect().IsEmpty) return;
             Point q = ToDevice(e.Location);
             // Only the sign of Delta is used; each notch sends a fixed 240, and a zero Delta
             // counts as downward.

@@ -129,6 +129,15 @@ namespace brideRio.Tests
                 _app.Select("누나폰");
                 AppFixture.WaitUntil(() => viewer.LastJpeg.SequenceEqual(blue));
                 Assert.True(viewer.HasFrame);
+
+                // 그리는 동안(UI 스레드가 바쁜 동안) 받는 스레드가 새 프레임으로 바꿔도, 그리던 그림은 그 뒤에 지운다.
+                _app.Ui(() =>
+                {
+                    Image drawing = AppFixture.Get<Image>(viewer, "_image");
+                    b.SendFrame(red, 60, 120);
+                    AppFixture.WaitUntil(() => AppFixture.Get<Image>(viewer, "_image") != drawing);
+                    Assert.Equal(60, drawing.Width);
+                });
             }
         }
 
