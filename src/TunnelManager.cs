@@ -216,6 +216,7 @@ namespace brideRio
                 p.Start();
                 p.BeginOutputReadLine();
                 p.BeginErrorReadLine();
+                if (_proc != null) _proc.Dispose();   // 앞서 끝난 프로세스
                 _proc = p;
                 Raise("외부 접속 주소를 만드는 중... (cloudflared)");
                 for (int i = 0; i < 90 && _running; i++)
@@ -266,7 +267,7 @@ namespace brideRio
                 Action<string> f = UrlChanged;
                 if (f != null) f("");
             }
-            if (_restarts < 3)
+            if (old.Length > 0 && _restarts < 3)   // 주소를 못 받은 시작 실패는 감시 스레드가 센다
             {
                 _restarts++;
                 Thread.Sleep(2000);
@@ -299,6 +300,7 @@ namespace brideRio
         {
             _running = false;
             try { if (_proc != null && !_proc.HasExited) _proc.Kill(); } catch { }
+            try { if (_proc != null) _proc.Dispose(); } catch { }
             _proc = null;
             Url = "";
         }
