@@ -54,7 +54,7 @@ namespace brideRio
         void Loop()
         {
             int tick = 0;
-            while (_running)
+            while (_running && _thread == Thread.CurrentThread)   // 다시 Start 했으면 새 스레드에 넘긴다
             {
                 if (tick == 0 || tick % 240 == 0) PublishAll();
                 tick++;

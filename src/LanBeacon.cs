@@ -56,7 +56,7 @@ namespace brideRio
             byte[] reply = null;
             DateTime lastAlive = DateTime.MinValue;
             int errs = 0;
-            while (_running)
+            while (_running && _thread == Thread.CurrentThread)   // 다시 Start 했으면 새 스레드에 넘긴다
             {
                 try
                 {
