@@ -146,10 +146,11 @@ namespace brideRio
                     // the call cannot leave it null.
                     Action<WsConnection, HttpRequest> accepted = ClientAccepted;
                     // Without a subscriber, or when the handler throws, the upgraded connection is
-                    // closed and never read.
+                    // closed and never read; the handler's exception goes on to the catch below and
+                    // Error.
                     if (accepted == null) { ws.Close(); return; }
                     try { accepted(ws, req); }
-                    catch { ws.Close(); return; }
+                    catch { ws.Close(); throw; }
                     ws.StartReading();
                     return;
                 }
