@@ -1066,10 +1066,9 @@ namespace brideRio
             using (var f = new KeyboardForm())
             {
                 // Text2 holds the typed text; it is sent only when the dialog returns OK and the
-                // text is not empty.
-                if (f.ShowDialog(this) == DialogResult.OK && f.Text2.Length > 0)
+                // text is not empty, and logged only when it went to a device still selected.
+                if (f.ShowDialog(this) == DialogResult.OK && f.Text2.Length > 0 && _server.SendTypedText(CurrentDevice, f.Text2))
                 {
-                    _server.SendTypedText(CurrentDevice, f.Text2);
                     Log("입력한 글을 폰에 보냈습니다 (" + f.Text2.Length + "자)");
                 }
             }
