@@ -403,7 +403,8 @@ namespace brideRio.Tests
 
                 host.Send("{\"t\":\"cfg\",\"preset\":0,\"fpsChoice\":0}");
                 AppFixture.WaitUntil(() => _app.Ui(() => ((ToolStripButton)_app.Item("⚡ 속도")).Checked && ((ToolStripButton)_app.Item("자동")).Checked));
-                AppFixture.WaitUntil(() => Settings.Load().Preset == 0);
+                // 앱은 UI 스레드에서 저장하고, 같은 프로세스가 읽는 동안에는 Mono 가 그 쓰기를 막으니 UI 스레드에서 읽는다.
+                AppFixture.WaitUntil(() => _app.Ui(() => Settings.Load()).Preset == 0);
                 Assert.Equal(42, _app.Server.Config.Quality);
                 viewer.WaitFor("cfg", m => Json.Int(m, "preset", -1) == 0);
                 _app.Click("\u2696\uFE0F 균형");
@@ -470,7 +471,7 @@ namespace brideRio.Tests
             Assert.StartsWith("안내문을 복사했습니다.", _app.AnswerMessageBox());
             Assert.Equal(_app.Ui(() => guide.Text).Replace("\r\n", "\n"), _app.Ui(() => Clipboard.GetText()).Replace("\r\n", "\n"));
             _app.Ui(() => btn("닫기").PerformClick());
-            AppFixture.WaitUntil(() => Settings.Load().People.Any(pc => pc.Name == "할머니"));
+            AppFixture.WaitUntil(() => _app.Ui(() => Settings.Load()).People.Any(pc => pc.Name == "할머니"));
             using (Phone p = _app.Connect(auto))
                 p.WaitFor("welcome");
         }
