@@ -271,8 +271,8 @@ namespace brideRio
             {
                 _restarts++;
                 Thread.Sleep(2000);
-                // 주소를 받은 뒤 끊겼으면 감시 스레드는 이미 끝났으니 새로 띄운다
-                if (old.Length > 0 && _running && sender == _proc) Watch();
+                // 주소를 받은 뒤 끊겼으니 감시 스레드는 이미 끝났다. 새로 띄운다
+                if (_running && sender == _proc) Watch();
             }
         }
 
