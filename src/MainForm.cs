@@ -1065,11 +1065,11 @@ namespace brideRio
             if (CurrentDevice == null) { Log("먼저 왼쪽에서 기기를 선택하세요."); return; }
             using (var f = new KeyboardForm())
             {
-                // Text2 holds the typed text; it is sent only when the dialog returns OK and the
-                // text is not empty, and logged only when it went to a device still selected.
-                if (f.ShowDialog(this) == DialogResult.OK && f.Text2.Length > 0 && _server.SendTypedText(CurrentDevice, f.Text2))
+                // EnteredText holds the typed text; it is sent only when the dialog returns OK and
+                // the text is not empty, and logged only when it went to a device still selected.
+                if (f.ShowDialog(this) == DialogResult.OK && f.EnteredText.Length > 0 && _server.SendTypedText(CurrentDevice, f.EnteredText))
                 {
-                    Log("입력한 글을 폰에 보냈습니다 (" + f.Text2.Length + "자)");
+                    Log("입력한 글을 폰에 보냈습니다 (" + f.EnteredText.Length + "자)");
                 }
             }
         }

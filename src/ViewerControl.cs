@@ -5,7 +5,7 @@
  * the on-screen picture rectangle; OnPaint draws into it and ToDevice maps from it, so sent
  * coordinates match what is drawn. A gesture starts only on a left press over a frame, and the
  * release chooses tap, long press or swipe from distance moved and time held. KeyboardForm is a
- * separate modal box whose text is read back from Text2 after it closes.
+ * separate modal box whose text is read back from EnteredText after it closes.
  */
 using System;
 using System.Drawing;
@@ -25,7 +25,7 @@ namespace brideRio
         /// Filled only by the OK button's Click handler, so it stays empty when the box is closed
         /// or cancelled.
         /// </summary>
-        public string Text2 = "";
+        public string EnteredText = "";
         public KeyboardForm()
         {
             this.Text = "폰에 글자 보내기";
@@ -45,12 +45,12 @@ namespace brideRio
             var panel = new Panel();
             panel.Dock = DockStyle.Bottom; panel.Height = 48;
             // Setting DialogResult closes the modal dialog, but the Click handler still runs
-            // first, so Text2 is copied before the form goes away.
+            // first, so EnteredText is copied before the form goes away.
             var btnOk = new Button(); btnOk.Text = "보내기"; btnOk.DialogResult = System.Windows.Forms.DialogResult.OK;
             btnOk.Dock = DockStyle.Right; btnOk.Width = 110;
             btnOk.Click += delegate
             {
-                Text2 = _box.Text;
+                EnteredText = _box.Text;
             };
             var btnCancel = new Button(); btnCancel.Text = "닫기"; btnCancel.DialogResult = System.Windows.Forms.DialogResult.Cancel;
             btnCancel.Dock = DockStyle.Right; btnCancel.Width = 90;
@@ -333,7 +333,7 @@ namespace brideRio
             if (e.KeyCode == Keys.Back)
             {
                 Action<int> key = KeyCode;
-                if (key != null) key(8);
+                if (key != null) key(KeyPlan.BackspaceCode);
                 e.Handled = true;
                 return;
             }
