@@ -85,7 +85,7 @@ namespace brideRio
                         DeviceSession s = list[i];
                         if (s.Conn == null || !s.Conn.IsOpen) continue;
                         if (s.Role == "viewer" && s.WatchTarget.Length > 0 && Find(s.WatchTarget) == null)
-                            SendJson(s, Welcome_DevicesPayload());
+                            SendJson(s, DevicesPayload());
                         SendJson(s, "{\"t\":\"ping\",\"ts\":" + Protocol.NowUnix().ToString(CultureInfo.InvariantCulture) + "}");
                     }
                 }
@@ -248,7 +248,7 @@ namespace brideRio
 
         void SendWelcome(DeviceSession s)
         {
-            if (s.Role == "viewer") { SendJson(s, Welcome_DevicesPayload()); return; }
+            if (s.Role == "viewer") { SendJson(s, DevicesPayload()); return; }
             Dictionary<string, object> o = Json.NewObj();
             o["t"] = "welcome";
             o["role"] = "host";
@@ -262,7 +262,7 @@ namespace brideRio
             SendConfig(s);
         }
 
-        string Welcome_DevicesPayload()
+        string DevicesPayload()
         {
             Dictionary<string, object> o = Json.NewObj();
             o["t"] = "devices";
@@ -292,7 +292,7 @@ namespace brideRio
 
         void BroadcastDevices()
         {
-            string payload = Welcome_DevicesPayload();
+            string payload = DevicesPayload();
             List<DeviceSession> list = Snapshot();
             for (int i = 0; i < list.Count; i++)
                 if (list[i].Role == "viewer") SendJson(list[i], payload);
