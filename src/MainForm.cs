@@ -420,8 +420,8 @@ namespace brideRio
             lblQ.ForeColor = Color.DimGray;
             bar.Items.Add(lblQ);
 
-            _qualityBtns = new ToolStripButton[3];
-            for (int i = 0; i < 3; i++)
+            _qualityBtns = new ToolStripButton[StreamPreset.Count];
+            for (int i = 0; i < StreamPreset.Count; i++)
             {
                 // A for-loop variable is shared across iterations. Without this copy, every
                 // delegate would see i after the loop ends (3), and every button would call

@@ -736,7 +736,7 @@ namespace brideRio
             bool hasPreset = m.ContainsKey("preset"), hasFc = m.ContainsKey("fpsChoice");
             int[] v = StreamPreset.ReadCfg(
                 Json.Int(m, "quality", Config.Quality), Json.Int(m, "fps", Config.Fps),
-                Json.Int(m, "preset", 1), Json.Int(m, "fpsChoice", 0),
+                Json.Int(m, "preset", StreamPreset.Default), Json.Int(m, "fpsChoice", StreamPreset.FpsAuto),
                 hasPreset, hasFc, Json.Bool(m, "hq", false));
             if (StreamPreset.SameSetting(v[0], v[1], Config.Preset, Config.FpsChoice)) return false;
             ApplyPreset(v[0], v[1]);

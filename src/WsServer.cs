@@ -295,7 +295,7 @@ namespace brideRio
         public int Fps = 12;
         public int FpsChoice = 0;
         public int MaxDim = 1080;
-        public int Preset = 1;
+        public int Preset = StreamPreset.Default;
         public bool PublicTunnel = true;
         public string SaveDirOverride = "";
         /// <summary>
