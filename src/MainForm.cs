@@ -237,9 +237,9 @@ namespace brideRio
             _deviceList.DisplayMember = "DisplayName";
 
             // Bottom strip for the broadcast checkbox and the two code buttons.
-            var left2 = new Panel();
-            left2.Dock = DockStyle.Bottom;
-            left2.Height = 96;
+            var leftBottom = new Panel();
+            leftBottom.Dock = DockStyle.Bottom;
+            leftBottom.Height = 96;
             _allDevices = new CheckBox();
             _allDevices.Text = "모든 기기에 함께 보내기";
             _allDevices.Dock = DockStyle.Top;
@@ -258,14 +258,14 @@ namespace brideRio
             // Controls with the same Dock are placed starting from the last one added. With
             // btnOne, btnCodes and then the checkbox all docked Top, the checkbox ends up highest
             // and btnOne lowest.
-            left2.Controls.Add(btnOne);
-            left2.Controls.Add(btnCodes);
-            left2.Controls.Add(_allDevices);
+            leftBottom.Controls.Add(btnOne);
+            leftBottom.Controls.Add(btnCodes);
+            leftBottom.Controls.Add(_allDevices);
 
             // The Fill list is added first so it is docked last and takes only the space left
             // after the Bottom panel and the Top label.
             left.Controls.Add(_deviceList);
-            left.Controls.Add(left2);
+            left.Controls.Add(leftBottom);
             left.Controls.Add(lbl);
             split.Panel1.Controls.Add(left);
 
@@ -686,8 +686,7 @@ namespace brideRio
             // Null when nothing is selected; every input and send method checks for this.
             get
             {
-                var d = _deviceList.SelectedItem as DeviceSession;
-                return d;
+                return _deviceList.SelectedItem as DeviceSession;
             }
         }
 
