@@ -101,7 +101,7 @@ namespace brideRio {
                 // An empty path, or one equal to the default, resets the folder instead of being
                 // stored. For example, the default path with an added trailing backslash compares
                 // equal, so Settings keeps following the default.
-                if (d.Length == 0 || sameDir(d, Settings.DefaultSaveDir())) s.ResetSaveDir();
+                if (d.Length == 0 || SameDir(d, Settings.DefaultSaveDir())) s.ResetSaveDir();
                 else s.SaveDir = d;
                 // MirrorConfig receives the stream and tunnel fields but not the save folder.
                 cfg.Quality = s.Quality; cfg.Fps = s.Fps; cfg.MaxDim = s.MaxDim;
@@ -113,7 +113,7 @@ namespace brideRio {
         /// throws on invalid input, it returns false, so the OK handler stores that text as a
         /// custom folder.
         /// </summary>
-        static bool sameDir(string a, string b) {
+        static bool SameDir(string a, string b) {
             try {
                 string x = Path.GetFullPath(a).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
                 string y = Path.GetFullPath(b).TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
@@ -153,7 +153,7 @@ namespace brideRio {
 
             Label headline = new Label();
             // Changelog.Count drives both this heading and the list loop below.
-            headline.Text = "업데이트 내역 · " + Changelog.Count + "개 버전";
+            headline.Text = Changelog.HistoryTitle + " · " + Changelog.Count + "개 버전";
             headline.Font = new Font("Malgun Gothic", 10f, FontStyle.Bold);
             headline.ForeColor = Color.FromArgb(200, 70, 70);
             headline.Left = 24; headline.Top = 86; headline.Width = 470;
@@ -169,12 +169,12 @@ namespace brideRio {
                 string t = Changelog.Line(i);
                 // The entry that Changelog.IsLatest reports gets an arrow prefix and a
                 // current-version suffix.
-                if (Changelog.IsLatest(i)) t = "▸ " + t + "   (지금 버전)";
+                if (Changelog.IsLatest(i)) t = "▸ " + t + "   (" + Changelog.Current + ")";
                 notes.Items.Add(t);
             }
 
             Label help = new Label();
-            help.Text = "사용 방법은 같은 폴더의 사용설명서(README.txt)에 있습니다";
+            help.Text = Changelog.GuideHint;
             help.ForeColor = Color.Gray;
             help.Font = new Font("Malgun Gothic", 8.5f);
             help.Left = 24; help.Top = 416; help.Width = 508;
