@@ -268,6 +268,9 @@ namespace brideRio.Tests
             {
                 a.WaitFor("welcome"); b.WaitFor("welcome");
                 _app.Select("KID9");
+                // 1.5 초 타이머가 상태 글을 곧 덮어쓰니, 바뀐 글을 모두 적어 둔다.
+                List<string> shown = new List<string>();
+                _app.Ui(() => { ToolStripItem s = AppFixture.Descendants(_app.Form).OfType<StatusStrip>().First().Items[0]; s.TextChanged += delegate { lock (shown) shown.Add(s.Text); }; });
                 Drop(dir);
                 AppFixture.WaitUntil(() => a.Frames(2).Count(f => Json.Bool(f.Meta, "last", false)) == 2);
                 List<BinFrame> chunks = a.Frames(2);
@@ -276,7 +279,7 @@ namespace brideRio.Tests
                 Assert.Equal(big, Join(chunks, Json.Str(last.Meta, "id", "")));
                 Assert.Equal(MirrorServer.FileSha256(Path.Combine(dir, "큰파일.bin")), Json.Str(last.Meta, "sha256", ""));
                 Assert.True(chunks.Where(f => !Json.Bool(f.Meta, "last", false)).All(f => f.Payload.Length == 65536 && !f.Meta.ContainsKey("sha256")));
-                AppFixture.WaitUntil(() => _app.StatusText(0).StartsWith("보내는 중 100%"));
+                AppFixture.WaitUntil(() => { lock (shown) return shown.Any(t => t.StartsWith("보내는 중 100%")); });
                 Assert.Empty(b.Frames(2));
 
                 _app.Ui(() => AppFixture.Get<CheckBox>(_app.Form, "_allDevices").Checked = true);
