@@ -270,7 +270,8 @@ namespace brideRio.Tests
                 _app.Select("KID9");
                 // 1.5 초 타이머가 상태 글을 곧 덮어쓰니, 바뀐 글을 모두 적어 둔다.
                 List<string> shown = new List<string>();
-                _app.Ui(() => { ToolStripItem s = AppFixture.Descendants(_app.Form).OfType<StatusStrip>().First().Items[0]; s.TextChanged += delegate { lock (shown) shown.Add(s.Text); }; });
+                ToolStripStatusLabel status = AppFixture.Get<ToolStripStatusLabel>(_app.Form, "_lblStatus");
+                _app.Ui(() => status.TextChanged += delegate { lock (shown) shown.Add(status.Text); });
                 Drop(dir);
                 AppFixture.WaitUntil(() => a.Frames(2).Count(f => Json.Bool(f.Meta, "last", false)) == 2);
                 List<BinFrame> chunks = a.Frames(2);
